@@ -26,7 +26,7 @@ namespace RootPaApp
         #region //Functions imported from the rootpacommon.dll
         [DllImport(DLL_NAME, EntryPoint = "executeCmpCommands", CallingConvention = CallingConvention.Cdecl)]
         protected static extern UInt32 executeCmpCommands(Int32 numberOfCommands, ref CmpMessage[] commands,
-                                                          ref CmpMessage[] responses, ref uint[] internalError);
+                                                          [In, Out] ref CmpMessage[] responses, ref uint[] internalError);
 
         [DllImport(DLL_NAME, EntryPoint = "openSessionToCmtl", CallingConvention = CallingConvention.Cdecl)]
         protected static extern UInt32 openSessionToCmtl();
@@ -65,7 +65,7 @@ namespace RootPaApp
         [DllImport(DLL_NAME, EntryPoint = "installTrustlet", CallingConvention = CallingConvention.Cdecl)]
         protected static extern UInt32 installTrustlet(UInt32 spid, ProvisioningStateCallBack callbackP,
                                                        getSystemInfoCallback systemInfoCallbackP,
-                                                       ref trustletInstallationData_t dataP);
+                                                       [In] ref trustletInstallationData_t dataP);
 
         [DllImport(DLL_NAME, EntryPoint = "unregisterRootContainer", CallingConvention = CallingConvention.Cdecl)]
         protected static extern UInt32 unregisterRootContainer(ProvisioningStateCallBack callbackP,

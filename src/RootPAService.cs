@@ -89,6 +89,10 @@ namespace RootPaApp
 
             CommonPAWrapper_.baseService_.setTrustletCallBack(callbackT);
 
+            callbackP = new BaseService.StateCallBack(this.Callback.NotifyProvisioningState);
+
+            CommonPAWrapper_.baseService_.setStateCallBack(callbackP);
+
             int ret = CommandResult.ROOTPA_OK;
             byte[] data = null;
             TltInstallationRequestDataType dataType;
@@ -185,6 +189,10 @@ namespace RootPaApp
             callbackT = new BaseService.TrustletCallBack(this.Callback.FeedbackTrustlet);
 
             CommonPAWrapper_.baseService_.setTrustletCallBack(callbackT);
+
+            callbackP = new BaseService.StateCallBack(this.Callback.NotifyProvisioningState);
+
+            CommonPAWrapper_.baseService_.setStateCallBack(callbackP);
 
             int ret = CommandResult.ROOTPA_OK;
             try
@@ -307,7 +315,7 @@ namespace RootPaApp
 
             try
             {
-                ret = (int)CommonPAWrapper_.executeCmpCommandsC(0, commands, out responses, out responseLengths);
+                ret = (int)CommonPAWrapper_.executeCmpCommandsC(commands.Length, commands, out responses, out responseLengths);
                 Log.d(">>RootPAServiceIfc.executeCmpCommands: Commands sent : " + new CommandResult(ret).toString);
             }
             catch (Exception e)
@@ -611,6 +619,13 @@ namespace RootPaApp
 
                 // forward the call to the wrapped library
                 ret = (int)CommonPAWrapper_.getSpContainerStructureC(spid, out cs);
+                numbers = new int[] { cs.state, cs.nbrOfTlts };
+                for (int i = 0; i < cs.nbrOfTlts; i++)
+                {
+                    states[i] = cs.tltContainers[i].state;
+                    uuids[i] = cs.tltContainers[i].uuid.value;
+                }
+                cs.tltContainers = new TltContainerData[0];
             }
 
             catch (Exception e)

@@ -99,7 +99,7 @@ namespace RootPaApp
             //give the everyone read privilege to this certificate
             //
             RSACryptoServiceProvider pvk = cert.PrivateKey as RSACryptoServiceProvider;
-            if (pvk != null)
+            if (pvk != null && pvk.CspKeyContainerInfo.CryptoKeySecurity != null)
             {
                 CspParameters param = new CspParameters(
                                            pvk.CspKeyContainerInfo.ProviderType,
