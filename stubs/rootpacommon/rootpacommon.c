@@ -184,7 +184,8 @@ uint32_t doProvisioning(uint32_t spid, stateCallback_t stateCb, sysInfoCallback_
     memset(buffers, 0, sizeof(buffers));
     osInfo_t osInfo = { buffers[0], buffers[1], buffers[2], buffers[3], buffers[4], buffers[5], buffers[6] };
 
-    if (findSp(spid) == NULL && nbrOfSps == MAX_SPS) return ROOTPA_ERROR_OUT_OF_MEMORY;
+    SpContainer* sp = findSp(spid);
+    if (sp == NULL && nbrOfSps == MAX_SPS) return ROOTPA_ERROR_OUT_OF_MEMORY;
     sysInfoCb(&osInfo);
 
     report(stateCb, CONNECTING_SERVICE_ENABLER, ROOTPA_OK, NULL);
@@ -196,7 +197,6 @@ uint32_t doProvisioning(uint32_t spid, stateCallback_t stateCb, sysInfoCallback_
     }
     report(stateCb, AUTHENTICATING_ROOT, ROOTPA_OK, NULL);
     report(stateCb, CREATING_SP_CONTAINER, ROOTPA_OK, NULL);
-    SpContainer* sp = findSp(spid);
     if (sp == NULL)
     {
         sp = &spContainers[nbrOfSps++];
