@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
+using System.Threading.Tasks;
 using RootPaApp;
 using Xunit;
 
@@ -106,9 +107,18 @@ namespace RootPaApp.Tests
 
         public Client(string userName = "Standard", string password = Password)
         {
-            factory = new DuplexChannelFactory<RootPAServiceIfc>(new InstanceContext(this),
-                new NetTcpBinding(SecurityMode.None), new EndpointAddress(RunningService.Address));
-            Service = factory.CreateChannel();
+            for (int attempt = 1; ; attempt++)
+            {
+                factory = new DuplexChannelFactory<RootPAServiceIfc>(new InstanceContext(this),
+                    new NetTcpBinding(SecurityMode.None), new EndpointAddress(RunningService.Address));
+                Service = factory.CreateChannel();
+                // Mono's net.tcp listener now and then loses a new connection: open with a bounded wait, then connect again.
+                var channel = (IClientChannel)Service;
+                if (Task.Run(() => channel.Open()).Wait(5000))
+                    break;
+                factory.Abort();
+                Assert.True(attempt < 3, "the service did not take up the connection in 3 attempts");
+            }
             scope = new OperationContextScope((IContextChannel)Service);
             MessageHeaders headers = OperationContext.Current.OutgoingMessageHeaders;
             headers.Add(MessageHeader.CreateHeader("UserName", "RootPA.RootPAServiceIfc", userName));
