@@ -96,7 +96,7 @@ namespace RootPaApp
 
 
             //
-            //give the everyone read privilege to this certificate
+            //give the service's own account read privilege to this certificate
             //
             RSACryptoServiceProvider pvk = cert.PrivateKey as RSACryptoServiceProvider;
             if (pvk != null && pvk.CspKeyContainerInfo.CryptoKeySecurity != null)
@@ -109,7 +109,7 @@ namespace RootPaApp
                     Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey,
                     CryptoKeySecurity = pvk.CspKeyContainerInfo.CryptoKeySecurity
                 };
-                param.CryptoKeySecurity.AddAccessRule(new CryptoKeyAccessRule("Everyone",
+                param.CryptoKeySecurity.AddAccessRule(new CryptoKeyAccessRule(WindowsIdentity.GetCurrent().User,
                                            CryptoKeyRights.GenericRead, AccessControlType.Allow));
                 using (RSACryptoServiceProvider rsa3 = new RSACryptoServiceProvider(param))
                 {
