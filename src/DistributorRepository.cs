@@ -1,3 +1,5 @@
+using System.Configuration;
+
 namespace RootPaApp
 {
     public class DistributorRepository
@@ -12,12 +14,13 @@ namespace RootPaApp
             // DEV - Approved Developer with access to additional services to implement RootPA
             // OEM - Tablet Manufacturer, with access to additional services and can install trustlets
             // special - Tablet Manufacturer and with access to all services on the service.
+            // Their passwords are the appSettings of the same names in the application's config.
             UserBase = new User[] {
-                new User("0", "0", false, false),
-                new User("Standard", "PASSWORD_PLACEHOLDER", false, false),
-                new User("DEV", "PASSWORD_PLACEHOLDER", false, true),
-                new User("OEM", "PASSWORD_PLACEHOLDER", true, false),
-                new User("special", "PASSWORD_PLACEHOLDER", true, true)
+                new User("0", ConfigurationManager.AppSettings["0"], false, false),
+                new User("Standard", ConfigurationManager.AppSettings["Standard"], false, false),
+                new User("DEV", ConfigurationManager.AppSettings["DEV"], false, true),
+                new User("OEM", ConfigurationManager.AppSettings["OEM"], true, false),
+                new User("special", ConfigurationManager.AppSettings["special"], true, true)
             };
         }
 

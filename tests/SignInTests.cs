@@ -30,6 +30,10 @@ namespace RootPaApp.Tests
             {
                 Assert.Throws<FaultException>(() => client.Service.doProvisioning(spid));
             }
+            using (var client = new Client("0", "0"))
+            {
+                Assert.Throws<FaultException>(() => client.Service.doProvisioning(spid));
+            }
             using (var client = new Client())
             {
                 bool registered;
