@@ -25,8 +25,8 @@ namespace RootPaApp
         //------------------------------------------------------------------------------------------------
         #region //Functions imported from the rootpacommon.dll
         [DllImport(DLL_NAME, EntryPoint = "executeCmpCommands", CallingConvention = CallingConvention.Cdecl)]
-        protected static extern UInt32 executeCmpCommands(Int32 numberOfCommands, ref CmpMessage[] commands,
-                                                          [In, Out] ref CmpMessage[] responses, ref uint[] internalError);
+        protected static extern UInt32 executeCmpCommands(Int32 numberOfCommands, CmpMessage[] commands,
+                                                          [In, Out] CmpMessage[] responses, uint[] internalError);
 
         [DllImport(DLL_NAME, EntryPoint = "openSessionToCmtl", CallingConvention = CallingConvention.Cdecl)]
         protected static extern UInt32 openSessionToCmtl();
@@ -179,7 +179,7 @@ namespace RootPaApp
             }
 
             //Run the dll function
-            UInt32 err = executeCmpCommands(numberOfCommands, ref cmpCommands, ref cmpResponses, ref internalError);
+            UInt32 err = executeCmpCommands(numberOfCommands, cmpCommands, cmpResponses, internalError);
 
             //Populate the responses before returning and unpinning the array
             responses = new CmpCommand[len];

@@ -248,12 +248,10 @@ uint32_t unregisterRootContainer(stateCallback_t stateCb, sysInfoCallback_t sysI
     return ROOTPA_OK;
 }
 
-uint32_t executeCmpCommands(int32_t numberOfCommands, CmpMessage** commandsP, CmpMessage** responsesP,
-                            uint32_t** internalErrorP)
+uint32_t executeCmpCommands(int32_t numberOfCommands, CmpMessage* commands, CmpMessage* responses,
+                            uint32_t* internalError)
 {
     if (!sessionOpen) return ROOTPA_ERROR_MOBICORE_CONNECTION;
-    CmpMessage* commands = *commandsP;
-    CmpMessage* responses = *responsesP;
     for (int i = 0; i < numberOfCommands; i++)
     {
         responses[i].length = commands[i].length;
@@ -264,7 +262,7 @@ uint32_t executeCmpCommands(int32_t numberOfCommands, CmpMessage** commandsP, Cm
         responses[i].hdr.ret = ROOTPA_OK;
         responses[i].hdr.intRet = 0;
         responses[i].hdr.id = commands[i].hdr.id | CMP_RESPONSE_BIT;
-        (*internalErrorP)[i] = 0;
+        internalError[i] = 0;
     }
     return ROOTPA_OK;
 }
