@@ -269,7 +269,6 @@ namespace RootPaApp
             {
                 CommonPAWrapper_.baseService_.setupProxy();
                 ret = (int)CommonPAWrapper_.unregisterRootContainerC();
-                ret = CommandResult.ROOTPA_OK;
             }
             catch (Exception e)
             {
@@ -685,7 +684,7 @@ namespace RootPaApp
             {
                 if (ret == CommandResult.ROOTPA_ERROR_INTERNAL_NO_CONTAINER)
                 {
-                    cs.state = (int)TrustletContainerState.UNDEFINED;
+                    cs.state = (int)SPContainerState.DOES_NOT_EXIST;
                     ret = CommandResult.ROOTPA_OK;
                 }
             }

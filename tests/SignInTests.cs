@@ -118,6 +118,7 @@ namespace RootPaApp.Tests
             {
                 Assert.Equal(CommandResult.ROOTPA_OK, client.Service.unregisterRootContainer().result);
                 Assert.Contains(ProvisioningState.UNREGISTERING_ROOT_CONTAINER, client.WaitForExit());
+                Assert.Equal(CommandResult.ROOTPA_ERROR_INTERNAL_NO_CONTAINER, client.Service.unregisterRootContainer().result);
 
                 bool registered;
                 Assert.Equal(CommandResult.ROOTPA_OK, client.Service.isRootContainerRegistered(out registered).result);
