@@ -32,12 +32,21 @@ namespace RootPaApp
         /// <param name="buf"></param>
         protected static void OutputToLogFile(string buf)
         {
-            Mutex logging = new Mutex(false, "RootPA_logging");
-            logging.WaitOne();
-            StreamWriter w = File.AppendText("c:\\rootpaservice_log.txt");
-            w.WriteLine(buf);
-            w.Close();
-            logging.ReleaseMutex();
+            using (Mutex logging = new Mutex(false, "RootPA_logging"))
+            {
+                logging.WaitOne();
+                try
+                {
+                    using (StreamWriter w = File.AppendText("c:\\rootpaservice_log.txt"))
+                    {
+                        w.WriteLine(buf);
+                    }
+                }
+                finally
+                {
+                    logging.ReleaseMutex();
+                }
+            }
         }
     }
 }
