@@ -17,7 +17,7 @@ namespace RootPaApp
         //Returns whether or not the client has a lock on the C# served mcDriverP handle
         //true = Client has a lock
         //false = Client does not have the lock
-        bool ThreadLocked = false;
+        volatile bool ThreadLocked = false;
 
         /// <summary>
         /// this.StzWatch Stopwatch used for the lock timeout
@@ -49,7 +49,7 @@ namespace RootPaApp
         /// <summary>
         /// The LockCounterReset, whether or not the lock timeout timer has to be restarted.
         /// </summary>
-        protected bool LockCounterReset = false;
+        protected volatile bool LockCounterReset = false;
 
         /// <summary>
         /// sets the KeyCallBack delegate this.nKey
@@ -71,7 +71,7 @@ namespace RootPaApp
 
         /// <summary>
         /// acquireLock() method for a thread to obtain the lock on our shared resource
-        /// A worker thread waits for the lock; this method only waits briefly for it before
+        /// A worker thread waits briefly for the lock; this method waits for its attempt before
         /// reporting the result
         /// </summary>
         public CommandResult acquireLock(bool openSession)
@@ -84,75 +84,90 @@ namespace RootPaApp
                 //as communications with the client
                 BackgroundWorker worker = new BackgroundWorker();
                 worker.WorkerReportsProgress = true; //Set progress reporting on
+                ManualResetEvent lockTried = new ManualResetEvent(false); //Set once the worker holds the lock or has given up on it
                 worker.DoWork += delegate(object o, DoWorkEventArgs args)
                 {
                     try
                     {
-                        ThreadSafeKey.WaitOne(); // on success we have the lock
-                        Log.d("Lock Acquired");
-                        lock_success = true;
-
-                        //Set the thread locked bool true
-                        ThreadLocked = true;
-
-                        if (openSession == true) //This means we can open the session if we need too
+                        if (!ThreadSafeKey.WaitOne(50)) // on success we have the lock, else the caller reports the lock error
                         {
-                            Log.d("Session to CMTL opened by client");
-                            Key(true); //Open the Session to the MCDriver handle
+                            return;
                         }
-
-                        PreReturn = new CommandResult(CommandResult.ROOTPA_OK);
-                        s = new Stopwatch();
-                        s.Start();
-
-                        // keep the lock until the client releases it or the lock times out
-                        do
+                        try
                         {
-                            if (LockCounterReset) //Client requested more time
+                            Log.d("Lock Acquired");
+
+                            //Set the thread locked bool true
+                            ThreadLocked = true;
+
+                            if (openSession == true) //This means we can open the session if we need too
                             {
-                                Log.d("Lock timeout timer updated");
-                                LockCounterReset = false;
-                                s.Restart();
+                                Log.d("Session to CMTL opened by client");
+                                Key(true); //Open the Session to the MCDriver handle
                             }
-                        }
-                        while (ThreadLocked && s.Elapsed < TimeSpan.FromSeconds(LOCK_TIMEOUT_S));
-                        s.Stop();
 
-                        if (s.Elapsed > TimeSpan.FromSeconds(LOCK_TIMEOUT_S)) //Timeout reached
-                        {
-                            Log.d("Lock timed out");
-                        }
+                            PreReturn = new CommandResult(CommandResult.ROOTPA_OK);
+                            s = new Stopwatch();
+                            s.Start();
+                            lock_success = true;
+                            lockTried.Set();
 
-                        if (openSession == true)
-                        {
+                            // keep the lock until the client releases it or the lock times out
+                            do
+                            {
+                                if (LockCounterReset) //Client requested more time
+                                {
+                                    Log.d("Lock timeout timer updated");
+                                    LockCounterReset = false;
+                                    s.Restart();
+                                }
+                            }
+                            while (ThreadLocked && s.Elapsed < TimeSpan.FromSeconds(LOCK_TIMEOUT_S));
+                            s.Stop();
+
                             if (s.Elapsed > TimeSpan.FromSeconds(LOCK_TIMEOUT_S)) //Timeout reached
                             {
-                                Log.d("Session to CMTL closed by lock timeout");
+                                Log.d("Lock timed out");
                             }
-                            else
-                            {
-                                Log.d("Session to CMTL closed by client");
-                            }
-                            Key(false); //Close the Session to the MCDriver handle
-                        }
 
-                        //Release the lock if we are here this thread is finished or timed out
-                        ThreadLocked = false;
-                        ThreadSafeKey.ReleaseMutex();
-                        Log.d("Lock Released");
+                            if (openSession == true)
+                            {
+                                if (s.Elapsed > TimeSpan.FromSeconds(LOCK_TIMEOUT_S)) //Timeout reached
+                                {
+                                    Log.d("Session to CMTL closed by lock timeout");
+                                }
+                                else
+                                {
+                                    Log.d("Session to CMTL closed by client");
+                                }
+                                Key(false); //Close the Session to the MCDriver handle
+                            }
+                        }
+                        finally
+                        {
+                            //Release the lock if we are here this thread is finished, timed out or failed
+                            ThreadLocked = false;
+                            ThreadSafeKey.ReleaseMutex();
+                            Log.d("Lock Released");
+                        }
                     }
-                    catch (AbandonedMutexException) //If we are the main thread when this happens we will see this
+                    catch (AbandonedMutexException) //The previous owner left the mutex without releasing it: WaitOne gave it to us
                     {
+                        ThreadSafeKey.ReleaseMutex();
                         if (ThreadLocked)
                         {
                             Log.d("ACCESS DENIED to lock");
                             ThreadLocked = false;
                         }
                     }
+                    finally
+                    {
+                        lockTried.Set();
+                    }
                 };
 
                 worker.RunWorkerAsync();
-                Thread.Sleep(50);
+                lockTried.WaitOne();
 
                 if (lock_success)
                 {

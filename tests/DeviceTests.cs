@@ -11,11 +11,18 @@ namespace RootPaApp.Tests
         public void LockIsTakenAndGivenBackOnce()
         {
             using (var client = new Client())
+            using (var other = new Client())
             {
                 Assert.Equal(CommandResult.ROOTPA_OK, client.Service.acquireLock().result);
                 Assert.Equal(CommandResult.ROOTPA_ERROR_LOCK, client.Service.acquireLock().result);
+                mcVersionInfo_t version;
+                Assert.Equal(CommandResult.ROOTPA_ERROR_LOCK, other.Service.getVersion(out version).result);
                 Assert.Equal(CommandResult.ROOTPA_OK, client.Service.releaseLock().result);
                 Assert.Equal(CommandResult.ROOTPA_ERROR_LOCK, client.Service.releaseLock().result);
+
+                // the call that was refused does not take the lock later
+                Assert.Equal(CommandResult.ROOTPA_OK, client.Service.acquireLock().result);
+                client.Service.releaseLock();
             }
         }
 

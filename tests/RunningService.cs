@@ -37,7 +37,6 @@ namespace RootPaApp.Tests
                 WorkingDirectory = Folder,
                 UseShellExecute = false
             };
-            start.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "8";
             process = Process.Start(start);
             for (DateTime end = DateTime.Now.AddSeconds(60); ; Thread.Sleep(200))
             {
