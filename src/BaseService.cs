@@ -233,7 +233,7 @@ namespace RootPaApp
                     System.Net.WebRequest req = System.Net.WebRequest.Create(address.ToString());
                     System.Net.IWebProxy checkProxy = req.Proxy;
                     Uri proxyUri = checkProxy.GetProxy(address);
-                    ProxyAddress = proxyUri.AbsolutePath;
+                    ProxyAddress = checkProxy.IsBypassed(address) ? "" : proxyUri.AbsoluteUri; // no proxy: clear the variables
 
 
                     Log.d("Setting proxy Address...");
