@@ -20,9 +20,9 @@ namespace RootPaApp
         volatile bool ThreadLocked = false;
 
         /// <summary>
-        /// this.StzWatch Stopwatch used for the lock timeout
+        /// this.StopWatch Stopwatch used for the lock timeout
         /// </summary>
-        protected System.Diagnostics.Stopwatch s;
+        protected System.Diagnostics.Stopwatch StopWatch;
 
         /// <summary>
         /// CommandResult which contains the OK status of the lock command.
@@ -52,12 +52,12 @@ namespace RootPaApp
         protected volatile bool LockCounterReset = false;
 
         /// <summary>
-        /// sets the KeyCallBack delegate this.nKey
+        /// sets the KeyCallBack delegate this.Key
         /// </summary>
-        /// <param name="x">the delegate to this.sKey</param>
-        public void setKey(KeyCallBack x)
+        /// <param name="keyCallBack">the delegate to this.Key</param>
+        public void setKey(KeyCallBack keyCallBack)
         {
-            Key = x;
+            Key = keyCallBack;
         }
 
         /// <summary>
@@ -107,8 +107,8 @@ namespace RootPaApp
                             }
 
                             PreReturn = new CommandResult(CommandResult.ROOTPA_OK);
-                            s = new Stopwatch();
-                            s.Start();
+                            StopWatch = new Stopwatch();
+                            StopWatch.Start();
                             lock_success = true;
                             lockTried.Set();
 
@@ -119,20 +119,20 @@ namespace RootPaApp
                                 {
                                     Log.d("Lock timeout timer updated");
                                     LockCounterReset = false;
-                                    s.Restart();
+                                    StopWatch.Restart();
                                 }
                             }
-                            while (ThreadLocked && s.Elapsed < TimeSpan.FromSeconds(LOCK_TIMEOUT_S));
-                            s.Stop();
+                            while (ThreadLocked && StopWatch.Elapsed < TimeSpan.FromSeconds(LOCK_TIMEOUT_S));
+                            StopWatch.Stop();
 
-                            if (s.Elapsed > TimeSpan.FromSeconds(LOCK_TIMEOUT_S)) //Timeout reached
+                            if (StopWatch.Elapsed > TimeSpan.FromSeconds(LOCK_TIMEOUT_S)) //Timeout reached
                             {
                                 Log.d("Lock timed out");
                             }
 
                             if (openSession == true)
                             {
-                                if (s.Elapsed > TimeSpan.FromSeconds(LOCK_TIMEOUT_S)) //Timeout reached
+                                if (StopWatch.Elapsed > TimeSpan.FromSeconds(LOCK_TIMEOUT_S)) //Timeout reached
                                 {
                                     Log.d("Session to CMTL closed by lock timeout");
                                 }
@@ -335,7 +335,7 @@ namespace RootPaApp
         public void trustletInstallCallback(byte[] trustlet)
         {
             BroadcastStateToClient((Int32)ProvisioningState.PROVISIONING_STATE_INSTALL_TRUSTLET,
-                                   (Int32)CommandResult.ROOTPA_OK);
+                                   CommandResult.ROOTPA_OK);
             BroadcastTrustletToClient(trustlet);
         }
         #endregion
