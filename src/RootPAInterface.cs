@@ -167,7 +167,6 @@ namespace RootPaApp
             {
                 //Populate the CMP internal array type
                 cmpCommands[i].length  = commands[i].length;
-                cmpCommands[i].contentP = System.IntPtr.Zero;
                 cmpCommands[i].contentP = Marshal.AllocHGlobal(
                                             (((int)cmpCommands[i].length) * Marshal.SizeOf(typeof(byte))));
                 for (int j = 0; j < cmpCommands[i].length; j++)
@@ -275,7 +274,7 @@ namespace RootPaApp
         {
             isRegisteredP = new bool();
 
-            return (UInt32)isSpContainerRegistered(spid, ref isRegisteredP);
+            return isSpContainerRegistered(spid, ref isRegisteredP);
         }
         /// <summary>
         /// Retreives a bool telling us whether of not the root container is registered
@@ -299,7 +298,7 @@ namespace RootPaApp
         {
             suidP = new mcSuid_t();
 
-            return (UInt32)getSuid(ref suidP);
+            return getSuid(ref suidP);
         }
 
         /// <summary>
@@ -314,7 +313,7 @@ namespace RootPaApp
             versionP = new mcVersionInfo_t();
             tag = 0;
 
-            return (UInt32)getVersion(ref tag, ref versionP);
+            return getVersion(ref tag, ref versionP);
         }
         #endregion
         //------------------------------------------------------------------------------------------------
