@@ -294,7 +294,7 @@ namespace RootPaApp
         public CommandResult executeCmpCommands(CmpCommand[] commands, out CmpCommand[] responses)
         {
             Log.d(">>RootPAServiceIfc.executeCmpCommands, Number of commands: " + commands.Length);
-            var responseLengths = new uint[commands.Length];
+            var internalError = new uint[commands.Length];
             responses = new CmpCommand[commands.Length];
 
             if (commands.Length == 0 || responses.Length == 0)
@@ -314,7 +314,7 @@ namespace RootPaApp
 
             try
             {
-                ret = (int)CommonPAWrapper_.executeCmpCommandsC(commands.Length, commands, out responses, out responseLengths);
+                ret = (int)CommonPAWrapper_.executeCmpCommandsC(commands.Length, commands, out responses, out internalError);
                 Log.d(">>RootPAServiceIfc.executeCmpCommands: Commands sent : " + new CommandResult(ret).toString);
             }
             catch (Exception e)
@@ -349,18 +349,16 @@ namespace RootPaApp
 
             // forward the call to the wrapped library
 
-            bool[] tmp = new bool[1];
             int ret = CommandResult.ROOTPA_OK;
             try
             {
-                ret = (int)CommonPAWrapper_.isRootContainerRegisteredC(out tmp[0]);
+                ret = (int)CommonPAWrapper_.isRootContainerRegisteredC(out result);
             }
             catch (Exception e)
             {
                 Log.e("CommonPAWrapper().isRootContainerRegistered exception: " + e.ToString());
                 ret = CommandResult.ROOTPA_ERROR_INTERNAL;
             }
-            result = (bool)tmp[0];
             var releaseRes = CommonPAWrapper_.baseService_.releaseLock();
             if (!releaseRes.isOk)
             {
@@ -487,20 +485,20 @@ namespace RootPaApp
 
             try
             {
-                mcSuid_t tmp;
+                mcSuid_t mcSuid;
 
-                ret = (int)CommonPAWrapper_.getSuidC(out tmp);
+                ret = (int)CommonPAWrapper_.getSuidC(out mcSuid);
 
 
-                Log.d(">>Device SoC ID: " + tmp.sipId);
-                suid[0] = (byte)(tmp.sipId >> 24);
-                suid[1] = (byte)(tmp.sipId >> 16);
-                suid[2] = (byte)(tmp.sipId >> 8);
-                suid[3] = (byte)(tmp.sipId);
+                Log.d(">>Device SoC ID: " + mcSuid.sipId);
+                suid[0] = (byte)(mcSuid.sipId >> 24);
+                suid[1] = (byte)(mcSuid.sipId >> 16);
+                suid[2] = (byte)(mcSuid.sipId >> 8);
+                suid[3] = (byte)(mcSuid.sipId);
 
                 for (int i = 4; i <= 15; i++)
                 {
-                    suid[i] = tmp.suidData.data[i - 4];
+                    suid[i] = mcSuid.suidData.data[i - 4];
                 }
             }
             catch (Exception e)
@@ -652,7 +650,7 @@ namespace RootPaApp
 
                 for (int i = 0; i < numbers[1]; i++)
                 {
-                    var newUuid = new mcUuid_t { value = new byte[16] };
+                    var newUuid = new mcUuid_t { value = new byte[UUID_LENGTH] };
                     newUuid.value[0] = uuids[i][0];
                     newUuid.value[1] = uuids[i][1];
                     newUuid.value[2] = uuids[i][2];
