@@ -35,7 +35,7 @@ namespace RootPaApp
         }
 
         /// <summary>
-        /// var main function
+        /// main function
         /// </summary>
         public static void Main()
         {
@@ -70,12 +70,12 @@ namespace RootPaApp
             // Open and get the Trusted People Store
             X509Store storeTP = new X509Store(StoreName.TrustedPeople, StoreLocation.LocalMachine);
             storeTP.Open(OpenFlags.ReadWrite);
-            X509Certificate2Collection cers = storeTP.Certificates;
+            X509Certificate2Collection certs = storeTP.Certificates;
 
             // Check if the certificate exist already and make the variable for testing
-            for (int i = 0; i < cers.Count; i++)
+            for (int i = 0; i < certs.Count; i++)
             {
-                if (cers[i].Equals(cert))
+                if (certs[i].Equals(cert))
                 {
                     CertFound = true;
                 }
@@ -111,7 +111,7 @@ namespace RootPaApp
                 };
                 param.CryptoKeySecurity.AddAccessRule(new CryptoKeyAccessRule(WindowsIdentity.GetCurrent().User,
                                            CryptoKeyRights.GenericRead, AccessControlType.Allow));
-                using (RSACryptoServiceProvider rsa3 = new RSACryptoServiceProvider(param))
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(param))
                 {
                 }
             }
