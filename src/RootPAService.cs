@@ -294,7 +294,7 @@ namespace RootPaApp
         public CommandResult executeCmpCommands(CmpCommand[] commands, out CmpCommand[] responses)
         {
             Log.d(">>RootPAServiceIfc.executeCmpCommands, Number of commands: " + commands.Length);
-            var internalError = new uint[commands.Length];
+            uint[] internalError;
             responses = new CmpCommand[commands.Length];
 
             if (commands.Length == 0 || responses.Length == 0)
